@@ -672,7 +672,7 @@ public class CollectionRequestProcessor
                                 BiosLogDataProfile dataProfile = default(BiosLogDataProfile);
                                 PowerBiosLog powerBiosLogItemValue = bInfo.Value;
                                 var powerBiosLogItemTime = bInfo.Timestamp;
-                                DataProfileParserExtention.ParsePowerBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
+                                DataProfileParserExtension.ParsePowerBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
                                 biosLogDataProfileList.Add(dataProfile);
                             }
 
@@ -689,7 +689,7 @@ public class CollectionRequestProcessor
                                 BiosLogDataProfile dataProfile = default(BiosLogDataProfile);
                                 ProgressBiosLog powerBiosLogItemValue = bInfo.Value;
                                 var powerBiosLogItemTime = bInfo.Timestamp;
-                                DataProfileParserExtention.ParseProgressBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
+                                DataProfileParserExtension.ParseProgressBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
                                 biosLogDataProfileList.Add(dataProfile);
                             }
 
@@ -706,7 +706,7 @@ public class CollectionRequestProcessor
                                 BiosLogDataProfile dataProfile = default(BiosLogDataProfile);
                                 ThermalBiosLog powerBiosLogItemValue = bInfo.Value;
                                 var powerBiosLogItemTime = bInfo.Timestamp;
-                                DataProfileParserExtention.ParseThermalBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
+                                DataProfileParserExtension.ParseThermalBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
                                 biosLogDataProfileList.Add(dataProfile);
                             }
 
@@ -723,7 +723,7 @@ public class CollectionRequestProcessor
                                 BiosLogDataProfile dataProfile = default(BiosLogDataProfile);
                                 BiosLedBiosLog powerBiosLogItemValue = bInfo.Value;
                                 var powerBiosLogItemTime = bInfo.Timestamp;
-                                DataProfileParserExtention.ParseBiosLedBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
+                                DataProfileParserExtension.ParseBiosLedBiosLog(ref dataProfile, powerBiosLogItemValue, (ulong)powerBiosLogItemTime.ToFileTime());
                                 biosLogDataProfileList.Add(dataProfile);
                             }
                         }
