@@ -12,6 +12,7 @@ internal sealed class CollectorRun
     public string Output = string.Empty;
     public string Log = string.Empty;
     public int ExitCode;
+    public string Registry = string.Empty;
     public List<(int Request, byte[] Bytes)> Records = new();
 
     /// <summary>A store item stamped <paramref name="ago"/> before now.</summary>
@@ -52,6 +53,7 @@ internal sealed class CollectorRun
         run.Log = log.Result;
         run.ExitCode = process.ExitCode;
 
+        run.Registry = File.ReadAllText(Path.Combine(key, "values.xml"));
         var database = Path.Combine(folder, "datavault.db");
         var bytes = File.Exists(database) ? File.ReadAllBytes(database) : Array.Empty<byte>();
         for (var at = 0; at < bytes.Length;)
