@@ -144,7 +144,7 @@ void WriteDataProfileToDataBase(int msg, const unsigned char *data)
         fclose(database);
     }
     /* The record's text: printable bytes as they are, each run of other bytes as one space. */
-    printf("record %d %u", msg, size);
+    printf("record %d %u ", msg, size);
     int gap = 1;
     for (uint32_t i = sizeof size; i < size; i++)
     {
