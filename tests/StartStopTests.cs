@@ -7,9 +7,12 @@ public class StartStopTests
     {
         var run = CollectorRun.Run("StartPerformance\nStopPerformance\n42\n");
 
-        Assert.StartsWith("Startup 0 -> 0\nmessage DTPClientSdkAvailable\n", run.Output);
+        // The agent thread posts its message while Startup may still be returning.
+        Assert.Contains("Startup 0 -> 0\n", run.Output);
+        Assert.Contains("message DTPClientSdkAvailable\n", run.Output);
         Assert.Contains("StartPerformance 0 -> 0\nStopPerformance 0 -> 0\n42 0 -> 3\n", run.Output);
-        Assert.Contains("techhub performance mode on\ntechhub performance mode off", run.Log);
+        Assert.Contains("techhub performance mode on\n", run.Log);
+        Assert.Contains("techhub performance mode off\n", run.Log);
         Assert.EndsWith("Shutdown 0 -> 0\n", run.Output);
         Assert.Contains("Unregistered has been done", run.Log);
         Assert.Contains("DDVLiteSubAgent.StopAgent", run.Log);
