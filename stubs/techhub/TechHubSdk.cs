@@ -65,12 +65,13 @@ namespace Torritix.TechHub.Sdk.BaseClientSdk
         public List<StampedDatatypeItem<IMessage>> Query(MessageDescriptor datatype, DateTimeOffset? from, DateTimeOffset? to) =>
             ReadStore().Items
                 .Where(item => item.Datatype == datatype.Name)
-                .Select(item => new StampedDatatypeItem<IMessage>(
-                    new ItemId(item.ItemId),
-                    item.Timestamp.ToDateTimeOffset(),
-                    JsonParser.Default.Parse(JsonFormatter.Default.Format(item.Value), datatype)))
-                .Where(item => (from is null || item.Timestamp >= from) && (to is null || item.Timestamp < to))
-                .OrderBy(item => item.Timestamp)
+                .Select(item => (Item: item, Timestamp: item.Timestamp.ToDateTimeOffset()))
+                .Where(stamped => (from is null || stamped.Timestamp >= from) && (to is null || stamped.Timestamp < to))
+                .OrderBy(stamped => stamped.Timestamp)
+                .Select(stamped => new StampedDatatypeItem<IMessage>(
+                    new ItemId(stamped.Item.ItemId),
+                    stamped.Timestamp,
+                    JsonParser.Default.Parse(JsonFormatter.Default.Format(stamped.Item.Value), datatype)))
                 .ToList();
 
         public DatatypeRestrictions GetDatatypeRestrictions(CancellationToken cancellationToken) =>
